@@ -1,6 +1,6 @@
 /*
  * Renews the identity signing certificate by running a packaged rollover tool, but only when the
- * target identity version has a major of 2 or above. If the version read for the API site is also
+ * target identity version has a major of 2 or above. If the identity site's current version is also
  * 2 or above, the tool runs only when the stored certificate cannot be found or expires within a
  * month; below that, the tool always runs. Every failure after the version checks is reported as a
  * warning and the step still returns success, so it never blocks the copy and start steps.
@@ -33,7 +33,7 @@ namespace TorbeTec.Library.Models.Steps
 
             try
             {
-                var currentGarvaTecIdentityVersion = new Version(toolsCollection.IISTool.GetGarvaTecAPIWebsiteByName(updateOptions.GarvaTecAPI).Version);
+                var currentGarvaTecIdentityVersion = new Version(toolsCollection.IISTool.GetGarvaTecIdentityWebsiteByName(updateOptions.GarvaTecIdentity).Version);
 
                 if (currentGarvaTecIdentityVersion.Major >= 2)
                 {

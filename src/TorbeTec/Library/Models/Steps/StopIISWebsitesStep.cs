@@ -22,7 +22,7 @@ namespace TorbeTec.Library.Models.Steps
         /// Returns (true, null) only when all three stops succeed; otherwise the tuple carries the
         /// same text that was sent as error feedback.
         /// </summary>
-        protected override (bool IsSuccessful, string ErrorMessage) Execute()
+        protected override (bool Success, string ErrorMessage) Execute()
         {
             try
             {
