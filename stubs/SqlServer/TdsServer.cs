@@ -102,7 +102,7 @@ namespace SqlServer
             {
                 if (!File.Exists(path) && !File.Exists(seed))
                 {
-                    Error(reply, 4060, $"Cannot open database \"{database}\" requested by the login. The login failed.");
+                    Error(reply, 18456, $"Cannot open database \"{database}\" requested by the login. The login failed.");
                     Done(reply, 0xFD, 0x0002, 0);
                     return false;
                 }
