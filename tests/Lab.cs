@@ -20,6 +20,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using TorbeTec.Library.Helpers;
 using TorbeTec.Library.Models;
+using TorbeTec.Library.Models.Steps;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -77,6 +78,18 @@ namespace Tests
             assembly.SetCustomAttribute(new CustomAttributeBuilder(typeof(AssemblyFileVersionAttribute).GetConstructor(new[] { typeof(string) }), new object[] { version }));
             assembly.DefineDynamicModule(name);
             assembly.Save(path);
+        }
+
+        public static UpdateOptions Options(string api = "Api", string identity = "Identity", string legacy = "Legacy", string target = "2.0", string certificate = "", bool skipUpdaters = false, bool skipRollover = false)
+        {
+            return new UpdateOptions(api, identity, legacy, target, new GarvaTecIdentityCertificate(certificate, "pass word"), skipUpdaters, skipRollover);
+        }
+
+        public BaseStep Run(Func<ToolsCollection, BaseStep> create, UpdateOptions options = null)
+        {
+            var step = create(Tools);
+            step.PerformStep(options ?? Options(), Feedback);
+            return step;
         }
 
         public string Under(params string[] parts) => Path.Combine(Root, Path.Combine(parts));

@@ -1,10 +1,8 @@
 /*
  * The update run and its IIS, package and file steps, on the applicationHost.config stand-in.
  */
-using System;
 using System.IO;
 using System.Linq;
-using TorbeTec.Library.Helpers;
 using TorbeTec.Library.Models;
 using TorbeTec.Library.Models.Steps;
 using Xunit;
@@ -13,18 +11,6 @@ namespace Tests
 {
     public class UpdateTests
     {
-        private static UpdateOptions Options(string api = "Api", string identity = "Identity", string legacy = "Legacy", string target = "2.0", string certificate = "", bool skipUpdaters = false, bool skipRollover = false)
-        {
-            return new UpdateOptions(api, identity, legacy, target, new GarvaTecIdentityCertificate(certificate, "pass word"), skipUpdaters, skipRollover);
-        }
-
-        private static BaseStep Run(Lab lab, Func<ToolsCollection, BaseStep> create, UpdateOptions options = null)
-        {
-            var step = create(lab.Tools);
-            step.PerformStep(options ?? Options(), lab.Feedback);
-            return step;
-        }
-
         [Fact]
         public void RunsTheEightStepsInOrderAndAgainAfterReset()
         {
@@ -34,7 +20,7 @@ namespace Tests
                 var apiArguments = lab.Tool(Lab.Settings.CalviRelFolderName);
                 var calviRel = new TorbeTec.Library.Models.CalviRel(lab.Tools);
 
-                var names = calviRel.Execute(Options(), lab.Feedback).Select(x => x.Name).ToList();
+                var names = calviRel.Execute(Lab.Options(), lab.Feedback).Select(x => x.Name).ToList();
 
                 Assert.Equal(new[] { "Stop IIS website", "Execute GarvaTecAPI updater", "Execute GarvaTecIdentity updater", "Set GarvaTecAPI website to always running",
                     "Set GarvaTecIdentity compatibility to latest version", "Rollover GarvaTecIdentity certificate", "Copy files to website folder", "Start IIS website" }, names);
@@ -44,13 +30,13 @@ namespace Tests
                 File.Delete(apiArguments);
                 lab.Feedback.Clear();
 
-                Assert.Equal(8, calviRel.Execute(Options(), lab.Feedback).Count());
+                Assert.Equal(8, calviRel.Execute(Lab.Options(), lab.Feedback).Count());
                 Assert.Empty(lab.Feedback);
                 Assert.False(File.Exists(apiArguments));
 
                 calviRel.Reset();
                 Assert.False(calviRel.AllStepsCompleted);
-                Assert.All(calviRel.Execute(Options(), lab.Feedback), x => Assert.True(x.IsCompleted));
+                Assert.All(calviRel.Execute(Lab.Options(), lab.Feedback), x => Assert.True(x.IsCompleted));
                 Assert.True(File.Exists(apiArguments));
             }
         }
@@ -60,10 +46,10 @@ namespace Tests
         {
             using (var lab = new Lab())
             {
-                Assert.True(Run(lab, x => new StopIISWebsitesStep(x)).IsCompleted);
+                Assert.True(lab.Run(x => new StopIISWebsitesStep(x)).IsCompleted);
                 Assert.Equal(new[] { "Stopped", "Started", "Stopped", "Stopped" }, new[] { lab.Attribute("add", "ApiPool", "state"), lab.Attribute("add", "LegacyPool", "state"), lab.Attribute("site", "Legacy", "state"), lab.Attribute("add", "IdentityPool", "state") });
 
-                Assert.True(Run(lab, x => new StartIISWebsiteStep(x)).IsCompleted);
+                Assert.True(lab.Run(x => new StartIISWebsiteStep(x)).IsCompleted);
                 Assert.Equal(new[] { "Started", "Started", "Started" }, new[] { lab.Attribute("add", "ApiPool", "state"), lab.Attribute("site", "Legacy", "state"), lab.Attribute("add", "IdentityPool", "state") });
             }
         }
@@ -76,8 +62,8 @@ namespace Tests
                 var apiArguments = lab.Tool(Lab.Settings.CalviRelFolderName);
                 var identityArguments = lab.Tool(Lab.Settings.GarvaTecIdentityUpdaterFolderName);
 
-                Assert.True(Run(lab, x => new ExecuteCalviRelStep(x), Options("My \"Api\"", "Id 1")).IsCompleted);
-                Assert.True(Run(lab, x => new ExecuteGarvaTecIdentityUpdaterStep(x), Options(identity: "Id 1")).IsCompleted);
+                Assert.True(lab.Run(x => new ExecuteCalviRelStep(x), Lab.Options("My \"Api\"", "Id 1")).IsCompleted);
+                Assert.True(lab.Run(x => new ExecuteGarvaTecIdentityUpdaterStep(x), Lab.Options(identity: "Id 1")).IsCompleted);
 
                 Assert.Equal(new[] { "api", "-a", "My \"Api\"", "-i", "Id 1" }, File.ReadAllLines(apiArguments));
                 Assert.Equal(new[] { "identity", "-i", "Id 1" }, File.ReadAllLines(identityArguments));
@@ -89,12 +75,12 @@ namespace Tests
         {
             using (var lab = new Lab())
             {
-                Assert.True(Run(lab, x => new ExecuteCalviRelStep(x)).IsCompleted);
+                Assert.True(lab.Run(x => new ExecuteCalviRelStep(x)).IsCompleted);
                 var apiArguments = lab.Tool(Lab.Settings.CalviRelFolderName);
                 var identityArguments = lab.Tool(Lab.Settings.GarvaTecIdentityUpdaterFolderName);
 
-                Assert.True(Run(lab, x => new ExecuteCalviRelStep(x), Options(skipUpdaters: true)).IsCompleted);
-                Assert.True(Run(lab, x => new ExecuteGarvaTecIdentityUpdaterStep(x), Options(skipUpdaters: true)).IsCompleted);
+                Assert.True(lab.Run(x => new ExecuteCalviRelStep(x), Lab.Options(skipUpdaters: true)).IsCompleted);
+                Assert.True(lab.Run(x => new ExecuteGarvaTecIdentityUpdaterStep(x), Lab.Options(skipUpdaters: true)).IsCompleted);
 
                 Assert.False(File.Exists(apiArguments) || File.Exists(identityArguments));
                 Assert.Empty(lab.Feedback);
@@ -109,8 +95,8 @@ namespace Tests
                 Directory.CreateDirectory(lab.Under("package", Lab.Settings.CalviRelFolderName));
                 lab.Tool(Lab.Settings.GarvaTecIdentityUpdaterFolderName, 3);
 
-                var api = Run(lab, x => new ExecuteCalviRelStep(x));
-                var identity = Run(lab, x => new ExecuteGarvaTecIdentityUpdaterStep(x));
+                var api = lab.Run(x => new ExecuteCalviRelStep(x));
+                var identity = lab.Run(x => new ExecuteGarvaTecIdentityUpdaterStep(x));
 
                 Assert.False(api.IsCompleted);
                 Assert.Equal("Could not find GarvaTecAPI updater", api.ErrorMessage);
@@ -125,7 +111,7 @@ namespace Tests
         {
             using (var lab = new Lab())
             {
-                Assert.True(Run(lab, x => new SetGarvaTecAPIWebsiteToAlwaysRunningStep(x)).IsCompleted);
+                Assert.True(lab.Run(x => new SetGarvaTecAPIWebsiteToAlwaysRunningStep(x)).IsCompleted);
 
                 Assert.Equal("AlwaysRunning", lab.Attribute("add", "ApiPool", "startMode"));
                 Assert.Contains("preloadEnabled=\"true\"", File.ReadAllText(lab.Under("applicationHost.config")));
@@ -141,7 +127,7 @@ namespace Tests
                 lab.Clean.FilesToKeepGarvaTecAPI = new() { "appsettings.json" };
                 lab.Clean.FoldersToKeepGarvaTecAPI = new() { "logs" };
 
-                Assert.True(Run(lab, x => new CopyFilesToWebsitesFoldersStep(x)).IsCompleted);
+                Assert.True(lab.Run(x => new CopyFilesToWebsitesFoldersStep(x)).IsCompleted);
 
                 Assert.True(Directory.Exists(lab.Under("sites", "Api", "logs")));
                 Assert.False(File.Exists(lab.Under("sites", "Api", "old.txt")));
@@ -158,9 +144,9 @@ namespace Tests
         {
             using (var lab = new Lab())
             {
-                var stop = Run(lab, x => new StopIISWebsitesStep(x), Options(legacy: "Missing"));
-                var copy = Run(lab, x => new CopyFilesToWebsitesFoldersStep(x), Options(legacy: "Missing"));
-                var start = Run(lab, x => new StartIISWebsiteStep(x), Options(legacy: "Missing"));
+                var stop = lab.Run(x => new StopIISWebsitesStep(x), Lab.Options(legacy: "Missing"));
+                var copy = lab.Run(x => new CopyFilesToWebsitesFoldersStep(x), Lab.Options(legacy: "Missing"));
+                var start = lab.Run(x => new StartIISWebsiteStep(x), Lab.Options(legacy: "Missing"));
 
                 Assert.Equal("There was an error stopping GarvaTecLegacyServices website: Website Missing could not be found", stop.ErrorMessage);
                 Assert.StartsWith("There was an error copying GarvaTecLegacyServices", copy.ErrorMessage);
@@ -191,14 +177,14 @@ namespace Tests
             {
                 var arguments = lab.Tool(Lab.Settings.GarvaTecIdentityCertificateRolloverPath);
 
-                Run(lab, x => new RolloverGarvaTecIdentityCertificate(x), Options(target: "1.9"));
-                Run(lab, x => new RolloverGarvaTecIdentityCertificate(x), Options(skipRollover: true));
+                lab.Run(x => new RolloverGarvaTecIdentityCertificate(x), Lab.Options(target: "1.9"));
+                lab.Run(x => new RolloverGarvaTecIdentityCertificate(x), Lab.Options(skipRollover: true));
                 Assert.False(File.Exists(arguments));
 
-                Assert.True(Run(lab, x => new RolloverGarvaTecIdentityCertificate(x)).IsCompleted);
+                Assert.True(lab.Run(x => new RolloverGarvaTecIdentityCertificate(x)).IsCompleted);
                 Assert.Equal(new[] { "-i", "Identity" }, File.ReadAllLines(arguments));
 
-                Run(lab, x => new RolloverGarvaTecIdentityCertificate(x), Options(certificate: "/certs/id.pfx"));
+                lab.Run(x => new RolloverGarvaTecIdentityCertificate(x), Lab.Options(certificate: "/certs/id.pfx"));
                 Assert.Equal(new[] { "import", "-i", "Identity", "-f", "/certs/id.pfx", "-p", "pass word" }, File.ReadAllLines(arguments));
             }
         }
