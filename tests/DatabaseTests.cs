@@ -14,11 +14,11 @@ namespace Tests
 {
     public class DatabaseTests
     {
-        private const string Addresses = @"CREATE TABLE m1system.ServicesAddress (Property TEXT, Value TEXT);
+        internal const string Addresses = @"CREATE TABLE m1system.ServicesAddress (Property TEXT, Value TEXT);
             INSERT INTO StoredProcedures VALUES ('SpGetAPIServicesAddresses', 'SELECT Property, Value FROM m1system.ServicesAddress');
             INSERT INTO m1system.ServicesAddress VALUES ('GarvaTecIdentityUrl', 'https://id.local/')";
 
-        private const string Settings = @"CREATE TABLE m1system.APISettingValue (Domain TEXT, GroupStructure TEXT, Property TEXT, Value TEXT);
+        internal const string Settings = @"CREATE TABLE m1system.APISettingValue (Domain TEXT, GroupStructure TEXT, Property TEXT, Value TEXT);
             INSERT INTO m1system.APISettingValue VALUES ('COMMON', 'GarvaTecIdentitySettings', 'UseLegacyGarvaTecIdentity', 'true');";
 
         private const string Legacy = "SELECT Value FROM APISettingValue WHERE Property = 'UseLegacyGarvaTecIdentity'";
