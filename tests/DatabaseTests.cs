@@ -21,8 +21,6 @@ namespace Tests
         internal const string Settings = @"CREATE TABLE m1system.APISettingValue (Domain TEXT, GroupStructure TEXT, Property TEXT, Value TEXT);
             INSERT INTO m1system.APISettingValue VALUES ('COMMON', 'GarvaTecIdentitySettings', 'UseLegacyGarvaTecIdentity', 'true');";
 
-        private const string Legacy = "SELECT Value FROM APISettingValue WHERE Property = 'UseLegacyGarvaTecIdentity'";
-
         private static void WithCertificate(int days, Action<string> test)
         {
             using (var key = ECDsa.Create())
@@ -90,7 +88,7 @@ namespace Tests
 
                 Assert.True(lab.Run(x => new UpdateToLatestGarvaTecIdentity(x)).IsCompleted);
 
-                Assert.Equal("false", lab.Value("Api", Legacy));
+                Assert.Equal("false", lab.SettingValue("Api", "UseLegacyGarvaTecIdentity"));
             }
         }
 
@@ -105,7 +103,7 @@ namespace Tests
                 Assert.False(File.Exists(lab.Under("db", "Api.db")));
 
                 lab.Run(x => new UpdateToLatestGarvaTecIdentity(x));
-                Assert.Equal("procedure", lab.Value("Api", Legacy));
+                Assert.Equal("procedure", lab.SettingValue("Api", "UseLegacyGarvaTecIdentity"));
             }
             using (var lab = new Lab("2.0.0.0"))
             {

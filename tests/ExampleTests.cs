@@ -42,7 +42,7 @@ namespace Tests
                 Assert.Contains("[\n  {\n    \"Name\": \"Api2\",\n    \"Step\": \"Find GarvaTecAPI ecosystem\",", output.Replace("\r", ""));
                 Assert.DoesNotContain("\"Name\": \"Api\"", output);
                 Assert.Equal("3.1.0.0", lab.Tools.IISTool.GetGarvaTecAPIWebsiteByName("Api").Version);
-                Assert.Equal("false", lab.Value("Api", "SELECT Value FROM APISettingValue"));
+                Assert.Equal("false", lab.SettingValue("Api", "UseLegacyGarvaTecIdentity"));
             }
         }
 

@@ -121,13 +121,14 @@ namespace Tests
 
         public void Seed(string database, string sql) => File.WriteAllText(Under("db", database + ".sql"), sql);
 
-        public string Value(string database, string sql)
+        public string SettingValue(string database, string property)
         {
             using (var connection = new SqliteConnection("Data Source=" + Under("db", database + ".db")))
             {
                 connection.Open();
                 var command = connection.CreateCommand();
-                command.CommandText = sql;
+                command.CommandText = "SELECT Value FROM APISettingValue WHERE Property = $property";
+                command.Parameters.AddWithValue("$property", property);
                 return (string)command.ExecuteScalar();
             }
         }
