@@ -7,7 +7,6 @@
 using Microsoft.Extensions.Logging;
 using CalviRel.Library.Models;
 using Setup.Common.IIS;
-using Setup.Common.IIS.Models;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;

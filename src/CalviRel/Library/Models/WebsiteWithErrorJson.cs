@@ -1,8 +1,6 @@
 /*
  * Pairs a website name with a step name and a message, all plain strings.
  */
-using Setup.Common.IIS.Models;
-
 namespace CalviRel.Library.Models
 {
     public class WebsiteWithErrorJson

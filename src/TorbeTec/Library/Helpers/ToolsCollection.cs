@@ -5,7 +5,6 @@
  */
 using AutoMapper;
 using TorbeTec.Library.Models;
-using TorbeTec.Library.Models.Steps;
 using Setup.Common.Certificates;
 using Setup.Common.FileManager;
 using Setup.Common.IIS;

@@ -5,8 +5,6 @@
  * touching the services after it.
  */
 using TorbeTec.Library.Helpers;
-using Setup.Common.IIS;
-using Setup.Common.IIS.Models;
 using System;
 
 namespace TorbeTec.Library.Models.Steps
