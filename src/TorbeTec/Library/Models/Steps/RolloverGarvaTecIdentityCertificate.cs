@@ -57,20 +57,20 @@ namespace TorbeTec.Library.Models.Steps
                     }
                 }
 
-                var garvaTecIdentityPath = Path.Combine(Directory.GetCurrentDirectory(), toolsCollection.UpdaterSettings.GarvaTecIdentityCertificateRolloverPath);
+                var garvaTecIdentityCertificateRolloverPath = Path.Combine(Directory.GetCurrentDirectory(), toolsCollection.UpdaterSettings.GarvaTecIdentityCertificateRolloverPath);
 
                 // A missing tool folder or executable is only a warning, and the rollover is left
                 // to be done by hand.
-                if (!Directory.Exists(garvaTecIdentityPath))
+                if (!Directory.Exists(garvaTecIdentityCertificateRolloverPath))
                 {
-                    Feedback("Certificate rollover tool could not be found (ensure that the process is completed manually)", FeedbackType.Warning); ;
+                    Feedback("Certificate rollover tool could not be found (ensure that the process is completed manually)", FeedbackType.Warning);
 
                     return (true, null);
                 }
 
-                var garvaTecIdentity = Directory.GetFiles(garvaTecIdentityPath, "*.exe").FirstOrDefault();
+                var garvaTecIdentityCertificateRollover = Directory.GetFiles(garvaTecIdentityCertificateRolloverPath, "*.exe").FirstOrDefault();
 
-                if (garvaTecIdentity == null)
+                if (garvaTecIdentityCertificateRollover == null)
                 {
                     Feedback("Certificate rollover tool could not be found (ensure that the process is completed manually)", FeedbackType.Warning);
 
@@ -81,7 +81,7 @@ namespace TorbeTec.Library.Models.Steps
 
                 var startInfo = new ProcessStartInfo
                 {
-                    FileName = garvaTecIdentity
+                    FileName = garvaTecIdentityCertificateRollover
                 };
 
                 // Without a certificate file, the tool runs with -i only. With one, it runs import
