@@ -43,10 +43,10 @@ namespace CalviRel.Library.Helpers
                 }
                 var garvaTecIdentity = GetGarvaTecIdentityByAddress(garvaTecIdentityUrl);
                 if (garvaTecIdentity == null) logger.LogError(garvaTecAPI + $" is misconfigured: GarvaTecIdentity with Url {garvaTecIdentityUrl} could not be found in IIS");
-                var garvaTecLegacyservices = GetGarvaTecLegacyServiceByAddress(garvaTecLegacyServicesUrl);
-                if (garvaTecLegacyservices == null) logger.LogError(garvaTecAPI + $" is misconfigured: garvaTecLegacyServices with Url {garvaTecLegacyServicesUrl} could not be found in IIS");
+                var garvaTecLegacyServices = GetGarvaTecLegacyServiceByAddress(garvaTecLegacyServicesUrl);
+                if (garvaTecLegacyServices == null) logger.LogError(garvaTecAPI + $" is misconfigured: garvaTecLegacyServices with Url {garvaTecLegacyServicesUrl} could not be found in IIS");
                 // Either member can still be null when its address matched no IIS site.
-                return new GarvaTecAPIEcosystem { GarvaTecIdentity = garvaTecIdentity, GarvaTecLegacyServices = garvaTecLegacyservices };
+                return new GarvaTecAPIEcosystem { GarvaTecIdentity = garvaTecIdentity, GarvaTecLegacyServices = garvaTecLegacyServices };
             }
         }
     }
