@@ -23,7 +23,7 @@ namespace TorbeTec.Library.Models.Steps
         {
             // These names are passed to CopyFolder as exclusions: appsettings.json for the API and
             // identity sites, and web.config for the legacy site.
-            var garvaTecIdentitySettingsFileName = "appsettings.json";
+            var appSettingsFileName = "appsettings.json";
             var garvaTecLegacyServicesWebConfigFileName = "web.config";
 
             #region Copy GarvaTecAPI
@@ -46,15 +46,13 @@ namespace TorbeTec.Library.Models.Steps
                     );
                 }
 
-                var garvaTecAPIFilesToExcludeFromCopy = new List<string>() { garvaTecIdentitySettingsFileName };
-
                 // The source is resolved against Directory.GetCurrentDirectory(), not the
                 // executable's folder, so a different working directory points at a different
                 // source.
                 toolsCollection.FileManagerTool.CopyFolder(
                     Path.Combine(Directory.GetCurrentDirectory(), toolsCollection.UpdaterSettings.GarvaTecAPIFolderName),
                     garvaTecAPIWebsite.Path,
-                    filesNamesToExcludeFromCopy: garvaTecAPIFilesToExcludeFromCopy
+                    filesNamesToExcludeFromCopy: new List<string>() { appSettingsFileName }
                 );
             }
             catch (Exception ex)
@@ -87,12 +85,10 @@ namespace TorbeTec.Library.Models.Steps
                     );
                 }
 
-                var garvaTecLegacyServicesFilesToExcludeFromCopy = new List<string>() { garvaTecLegacyServicesWebConfigFileName };
-
                 toolsCollection.FileManagerTool.CopyFolder(
                     Path.Combine(Directory.GetCurrentDirectory(), toolsCollection.UpdaterSettings.GarvaTecLegacyServicesFolderName),
                     garvaTecLegacyServicesWebsite.Path,
-                    filesNamesToExcludeFromCopy: garvaTecLegacyServicesFilesToExcludeFromCopy
+                    filesNamesToExcludeFromCopy: new List<string>() { garvaTecLegacyServicesWebConfigFileName }
                 );
             }
             catch (Exception ex)
@@ -123,12 +119,10 @@ namespace TorbeTec.Library.Models.Steps
                     );
                 }
 
-                var garvaTecIdentityFilesToExcludeFromCopy = new List<string>() { garvaTecIdentitySettingsFileName };
-
                 toolsCollection.FileManagerTool.CopyFolder(
                     Path.Combine(Directory.GetCurrentDirectory(), toolsCollection.UpdaterSettings.GarvaTecIdentityFolderName),
                     garvaTecIdentityWebsite.Path,
-                    filesNamesToExcludeFromCopy: garvaTecIdentityFilesToExcludeFromCopy
+                    filesNamesToExcludeFromCopy: new List<string>() { appSettingsFileName }
                 );
             }
             catch (Exception ex)
