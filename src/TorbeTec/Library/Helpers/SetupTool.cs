@@ -44,7 +44,7 @@ namespace TorbeTec.Library.Helpers
         {
             foreach (var uniqueFile in uniqueFiles)
             {
-                var filePathToSearch = Path.Combine(Path.Combine(Directory.GetCurrentDirectory(), folderName), uniqueFile);
+                var filePathToSearch = Path.Combine(Directory.GetCurrentDirectory(), folderName, uniqueFile);
                 if (File.Exists(filePathToSearch))
                 {
                     return FileVersionInfo.GetVersionInfo(filePathToSearch).FileVersion;

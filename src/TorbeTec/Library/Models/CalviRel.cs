@@ -32,7 +32,7 @@ namespace TorbeTec.Library.Models
             garvaTecUpdateSteps.Add(new StartIISWebsiteStep(toolsCollection));
         }
 
-        public bool AllStepsCompleted => garvaTecUpdateSteps.TrueForAll(x => x.IsCompleted == true);
+        public bool AllStepsCompleted => garvaTecUpdateSteps.TrueForAll(x => x.IsCompleted);
 
         public IEnumerable<IBaseStep> Execute(
             UpdateOptions updateOptions, 
